@@ -368,12 +368,10 @@ namespace VALNEVIK.Huxley.BusinessLayer.IntegratedDataAccessLayer
         {
             SessionId = id;
             _user = new Lazy<IUser>(userFactory);
-            Created = created;
             LastAccessed = lastAccessed;
         }
 
         public Guid SessionId { get; private set; }
-        public DateTime Created { get; private set; }
         public DateTime LastAccessed { get; set; }
 
         public IUser User
