@@ -171,11 +171,9 @@ namespace VALNEVIK.Huxley.CloudContext
             var sw = new Stopwatch();
             var sw2 = new Stopwatch();
             sw.Start();
-            var companyFile = GetCompanyFile(username);
+            var companyFile = new CloudCompanyFile(_application, _connection, _fileProfile, _cloudDataFileGuid, _container, _uiAccessFlags, _userAuthenticationId);
             try
             {
-                // GetCompanyFile has already applied this session; the second call sets the same
-                // id and username again.
                 if (_loginSession.HasValue)
                 {
                     companyFile.SetLoginSession(_loginSession.Value, username);

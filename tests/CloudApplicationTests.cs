@@ -212,6 +212,10 @@ namespace VALNEVIK.Huxley.CloudContext.Tests
             Assert.Equal("anna", ((User)userService.GetItemById(1)).Name);
             Assert.True(DateTime.UtcNow - _connection.LoginSessions[sessionId].LastAccessed < TimeSpan.FromMinutes(1));
             Assert.IsAssignableFrom<ILoginService>(application.CreateServiceWithoutCompanyFile(typeof(ILoginService)));
+
+            _connection.LoginSessions[sessionId].LastAccessed = DateTime.UtcNow.AddMinutes(-30);
+            var loginService = (ILoginService)application.CreateService(typeof(ILoginService), "anna");
+            Assert.NotNull(loginService.Login("anna", "secret", sessionId));
         }
 
         [Fact]
