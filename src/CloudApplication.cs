@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using VALNEVIK.Huxley.API;
 using VALNEVIK.Huxley.API.Core;
 using VALNEVIK.Huxley.API.Entities;
@@ -168,9 +167,6 @@ namespace VALNEVIK.Huxley.CloudContext
         /// </summary>
         public object CreateService(Type serviceType, string username)
         {
-            var sw = new Stopwatch();
-            var sw2 = new Stopwatch();
-            sw.Start();
             var companyFile = new CloudCompanyFile(_application, _connection, _fileProfile, _cloudDataFileGuid, _container, _uiAccessFlags, _userAuthenticationId);
             try
             {
@@ -179,7 +175,6 @@ namespace VALNEVIK.Huxley.CloudContext
                     companyFile.SetLoginSession(_loginSession.Value, username);
                 }
 
-                sw2.Start();
                 // Login services skip the heartbeat, so logging in again is still possible after
                 // the session has expired.
                 if (!typeof (ILoginService).IsAssignableFrom(serviceType))
@@ -187,13 +182,10 @@ namespace VALNEVIK.Huxley.CloudContext
                     // Using heartbeat as logging off if user session is expired
                     UpdateLoginSessionHeartBeat(companyFile);
                 }
-                sw2.Stop();
                 // The service is looked up through its contract interface, so a concrete service
                 // type can be passed in.
                 var serviceInterfaceType = ServiceContractDescriptionHelper.FindServiceContractType(serviceType);
-                var service = _application.CreateService(serviceInterfaceType, companyFile);
-                sw.Stop();
-                return service;
+                return _application.CreateService(serviceInterfaceType, companyFile);
             }
             catch (Exception)
             {
