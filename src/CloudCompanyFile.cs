@@ -36,7 +36,7 @@ namespace VALNEVIK.Huxley.CloudContext
             Container = container;
             // Each instance gets its own inner CompanyFile with a local service context and no
             // file licence, authentication cache or service factory manager passed in.
-            _companyFile = new CompanyFile(application, connection, new LocalServiceContext(), (ICompanyFileLicence)null, fileProfile, (IAuthenticationCache)null, (IServiceFactoryManager)null, uIAccessFlag, userAuthenticationId);
+            _companyFile = new CompanyFile(application, connection, new LocalServiceContext(), null, fileProfile, null, null, uIAccessFlag, userAuthenticationId);
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace VALNEVIK.Huxley.CloudContext
             {
                 if (_companyFile != null)
                 {
-                    ((IDisposable)_companyFile).Dispose();
+                    _companyFile.Dispose();
                     _companyFile = null;
                 }
             }
@@ -84,7 +84,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).Id;
+                return _companyFile.Id;
             }
         }
 
@@ -95,7 +95,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).Company;
+                return _companyFile.Company;
             }
         }
 
@@ -103,7 +103,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).CurrentUser;
+                return _companyFile.CurrentUser;
             }
         }
 
@@ -111,7 +111,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).Application;
+                return _companyFile.Application;
             }
         }
 
@@ -119,7 +119,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).Connection;
+                return _companyFile.Connection;
             }
         }
 
@@ -127,7 +127,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).AccountingProperties;
+                return _companyFile.AccountingProperties;
             }
         }
 
@@ -140,7 +140,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).Licence;
+                return _companyFile.Licence;
             }
         }
 
@@ -148,7 +148,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).BRVPolicy;
+                return _companyFile.BRVPolicy;
             }
         }
 
@@ -156,7 +156,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).ProductProfile;
+                return _companyFile.ProductProfile;
             }
         }
 
@@ -164,7 +164,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).Culture;
+                return _companyFile.Culture;
             }
         }
 
@@ -172,7 +172,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).Application.Licence;
+                return _companyFile.Application.Licence;
             }
         }
 
@@ -180,55 +180,55 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).DefaultAccountSettingsService;
+                return _companyFile.DefaultAccountSettingsService;
             }
         }
 
         public bool Login(string userName, string password)
         {
-            return ((ICompanyFile)_companyFile).Login(userName, password);
+            return _companyFile.Login(userName, password);
         }
 
         public bool LoginAndLinkMydot(string userName, string password, string mydotUsername)
         {
-            return ((ICompanyFile)_companyFile).LoginAndLinkMydot(userName, password, mydotUsername);
+            return _companyFile.LoginAndLinkMydot(userName, password, mydotUsername);
         }
 
         public bool LoginSystemUser(string userName)
         {
-            return ((ICompanyFile)_companyFile).LoginSystemUser(userName);
+            return _companyFile.LoginSystemUser(userName);
         }
 
         public bool LoginTpaUser(string userName, string password)
         {
-            return ((ICompanyFile)_companyFile).LoginTpaUser(userName, password);
+            return _companyFile.LoginTpaUser(userName, password);
         }
 
         public bool Login(string myDotUserName)
         {
-            return ((ICompanyFile)_companyFile).Login(myDotUserName);
+            return _companyFile.Login(myDotUserName);
         }
 
         public void Logout()
         {
-            ((ICompanyFile)_companyFile).Logout();
+            _companyFile.Logout();
         }
 
         public ICompanyFileLicence RefreshLicence()
         {
-            return ((IIntCompanyFile)_companyFile).RefreshLicence();
+            return _companyFile.RefreshLicence();
         }
 
         public IEnumerable<VALNEVIK.Huxley.API.Core.Validation.IValidationResult> ValidateLicence()
         {
-            return ((ICompanyFile)_companyFile).ValidateLicence();
+            return _companyFile.ValidateLicence();
         }
 
         public IBackupManager BackupManager
         {
             get 
             {
-                return ((ICompanyFile)_companyFile).BackupManager;
+                return _companyFile.BackupManager;
             }
         }
 
@@ -236,13 +236,13 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((ICompanyFile)_companyFile).ServiceFactoryManager;
+                return _companyFile.ServiceFactoryManager;
             }
         }
 
         public IDataSession GetNewDataSession()
         {
-            return ((IIntCompanyFile)_companyFile).GetNewDataSession();
+            return _companyFile.GetNewDataSession();
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((IIntCompanyFile)_companyFile).LoginSessionId;
+                return _companyFile.LoginSessionId;
             }
         }
 
@@ -297,7 +297,7 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((IIntCompanyFile)_companyFile).LoginSession;
+                return _companyFile.LoginSession;
             }
         }
 
@@ -395,12 +395,12 @@ namespace VALNEVIK.Huxley.CloudContext
         {
             get
             {
-                return ((IIntCompanyFile)_companyFile).UserEntitlements;
+                return _companyFile.UserEntitlements;
             }
         }
         public Guid GetCreationFileId(int serviceLocatorPortNumber)
         {
-            return ((IIntCompanyFile)_companyFile).GetCreationFileId(serviceLocatorPortNumber);
+            return _companyFile.GetCreationFileId(serviceLocatorPortNumber);
         }
 
         public UIAccessFlag UIAccessFlags
