@@ -30,13 +30,13 @@ namespace VALNEVIK.Huxley.CloudContext
     {
         private ISAPICompanyFile _companyFile;
 
-        public CloudCompanyFile(IApplication application, IConnection connection, ISAPIFileProfile fileProfile, Guid? cloudDataFileGuid, IIocContainer container, UIAccessFlag uIAccessFlag, Guid? userAuthenticationId)
+        public CloudCompanyFile(IApplication application, IConnection connection, ISAPIFileProfile fileProfile, Guid? cloudDataFileGuid, IIocContainer container, UIAccessFlag uiAccessFlags, Guid? userAuthenticationId)
         {
             CloudDataFileGuid = cloudDataFileGuid;
             Container = container;
             // Each instance gets its own inner CompanyFile with a local service context and no
             // file licence, authentication cache or service factory manager passed in.
-            _companyFile = new CompanyFile(application, connection, new LocalServiceContext(), null, fileProfile, null, null, uIAccessFlag, userAuthenticationId);
+            _companyFile = new CompanyFile(application, connection, new LocalServiceContext(), null, fileProfile, null, null, uiAccessFlags, userAuthenticationId);
         }
 
         /// <summary>
